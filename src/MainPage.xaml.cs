@@ -1,0 +1,363 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Phone.Controls;
+using System.ComponentModel;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Windows.Input;
+
+
+namespace IxraVo
+{
+    public partial class MainPage : PhoneApplicationPage
+    {
+        public static ObservableCollection<LanlatraClass> _LanlatraPlayersItems;
+        public static int _PlayerCount;
+        public String _AppFileName = "PokerTime.txt";
+        private IsolatedStorageFile _MyIsolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
+
+        // Constructor
+        public MainPage()
+        {
+            _LanlatraPlayersItems = new ObservableCollection<LanlatraClass>();
+            InitializeComponent();
+            ShowHideAddPanel(false);
+            txtbLocServiceText.Text = "Tap to allow this app to use location services (currently used by the Bing Maps).\r\n\r\nYour location info will not be saved.";
+        }
+        
+
+        private void btnAddPlayer_Click(object sender, RoutedEventArgs e)
+        {
+            txtAddPlayer.Text = String.Empty;
+            btnAdd.Content = "Add";
+            btnAdd.Name = "btnAdd";
+            ShowHideAddPanel(true);
+        }
+
+        private void btnAdd_Click(object sender, RoutedEventArgs e)
+        {
+            if (String.IsNullOrWhiteSpace(txtAddPlayer.Text))
+            {
+                MessageBox.Show("Please enter Player Name", "Error", MessageBoxButton.OK);
+                ShowHideAddPanel(true);
+                return;
+            }
+            else
+            {
+                var teststr = _LanlatraPlayersItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                if (teststr != null && !String.IsNullOrWhiteSpace(teststr.Name))
+                {
+                    MessageBox.Show("Player Name already exists, please try again.", "Error", MessageBoxButton.OK);
+                    ShowHideAddPanel(true);
+                    return;
+                }
+            }
+
+            string myString = txtAddPlayer.Text.ToLower().Substring(1);
+
+            myString = txtAddPlayer.Text.ToLower().ElementAt(0).ToString().ToUpper() + myString;
+
+            Button btn = sender as Button;
+            if (btn.Content.Equals("Add"))
+            {
+                _PlayerCount++;
+                _LanlatraPlayersItems.Add(new LanlatraClass(_PlayerCount.ToString(), myString, 0, 0, 0));
+                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+            }
+            else
+            {
+                String indexID = btn.Name.Substring(btn.Name.LastIndexOf(";") + 1);
+                LanlatraClass _Player = _LanlatraPlayersItems.Where(p => String.Equals(p.ID, indexID)).FirstOrDefault();
+                _Player.Name = myString;
+            }
+
+            ShowHideAddPanel(false);
+            lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
+        }
+
+        private void txtb_Name_DoubleTap(object sender, System.Windows.Input.GestureEventArgs e)
+        {
+            TextBlock txtb = sender as TextBlock;
+            Grid _gridItem = txtb.Parent as Grid;
+            TextBlock _ind_ID = _gridItem.FindName("txtb_ID") as TextBlock;
+            ShowHideAddPanel(true);
+
+            txtAddPlayer.Text = txtb.Text;
+            btnAdd.Content = "Edit";
+            btnAdd.Name = btnAdd.Name + ";" + _ind_ID.Text;
+        }
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            txtAddPlayer.Text = String.Empty;
+            ShowHideAddPanel(false);
+        }
+
+        private void txt_Bought_LostFocus(object sender, RoutedEventArgs e)
+        {
+            TextBox txtb = sender as TextBox;
+            String sBought = txtb.Text;
+            Grid _gridItem = txtb.Parent as Grid;
+            String sOwe = (_gridItem.FindName("txt_Owe") as TextBox).Text;
+            TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
+
+            int? iRes1 = String.IsNullOrWhiteSpace(sBought) ? 0 : Convert.ToInt32(sBought);
+            int? iRes2 = String.IsNullOrWhiteSpace(sOwe) ? 0 : Convert.ToInt32(sOwe);
+            int iTotal = (iRes1 + iRes2).Value;
+
+            txtTotal.Text = iTotal.ToString();
+            CalculateTotalPot(_gridItem);
+        }
+
+        private void txt_Owe_LostFocus(object sender, RoutedEventArgs e)
+        {
+            TextBox txtb = sender as TextBox;
+            String sOwe = txtb.Text;
+            Grid _gridItem = txtb.Parent as Grid;
+            String sBought = (_gridItem.FindName("txt_Bought") as TextBox).Text;
+            TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
+            int? iRes1 = String.IsNullOrWhiteSpace(sBought) ? 0 : Convert.ToInt32(sBought);
+            int? iRes2 = String.IsNullOrWhiteSpace(sOwe) ? 0 : Convert.ToInt32(sOwe);
+            int iTotal = (iRes1 + iRes2).Value;
+
+            txtTotal.Text = iTotal.ToString();
+            CalculateTotalPot(_gridItem);
+        }
+
+        private void btnReset_Click(object sender, RoutedEventArgs e)
+        {
+            if (_LanlatraPlayersItems.Count > 0)
+            {
+                MessageBoxResult mRes = MessageBox.Show("Are you sure you want to reset the Player Info List.", "Warning", MessageBoxButton.OKCancel);
+                if (mRes == MessageBoxResult.OK)
+                {
+                    _PlayerCount = 0;
+                    _LanlatraPlayersItems.Clear();
+                    lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
+                    txtbTotalPot.Text = "Total Pot :";
+                    DeleteIsolatedStorage();
+                }
+            }
+
+        }
+
+        private void btnNearMe_Click(object sender, RoutedEventArgs e)
+        {
+            ToggleSwitch _togLocService = pivot.FindName("toggle") as ToggleSwitch;
+
+            if (_togLocService != null)
+            {
+                if (_togLocService.IsChecked.HasValue)
+                {
+                    if (_togLocService.IsChecked == false)
+                    {
+                        String strMess = "Poker Time needs to know your location in order to work correctly. Your location info will not be saved.\r\nDo you wish to give it permission to use your location?";
+                        MessageBoxResult _mbRes = MessageBox.Show(strMess, "Allow access to location?", MessageBoxButton.OKCancel);
+
+                        if (_mbRes == MessageBoxResult.OK)
+                        {
+                            _togLocService.Content = "On";
+                            _togLocService.IsChecked = true;
+                            this.NavigationService.Navigate(new Uri("/NearMe.xaml", UriKind.Relative));
+                        }
+                        return;
+                    }
+                }
+            }
+            if (_togLocService != null)
+            {
+                if (_togLocService.IsChecked.HasValue)
+                {
+                    if (_togLocService.IsChecked == true)
+                    {
+                        this.NavigationService.Navigate(new Uri("/NearMe.xaml", UriKind.Relative));
+                    }
+                }
+            }
+
+        }
+
+        private void DeleteIsolatedStorage()
+        {
+            if (_MyIsolatedStorage.FileExists(_AppFileName))
+            {
+                _MyIsolatedStorage.DeleteFile(_AppFileName);
+            }
+        }
+
+        private void ShowHideAddPanel(Boolean Flag)
+        {
+            if (Flag == true)
+            {
+                Thickness _thNew1 = new Thickness(12, 0, 12, 0);
+                grdAddPlayer.Margin = _thNew1;
+
+                Thickness _thNew = new Thickness(17, 190, 14, 0);
+                grdPlayerList.Margin = _thNew;
+                btnAddPlayer.Visibility = Visibility.Collapsed;
+                grdAddPlayer.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                Thickness _thNew1 = new Thickness(12, 0, 12, 0);
+                grdAddPlayer.Margin = _thNew1;
+
+                Thickness _thNew = new Thickness(17, 120, 14, 0);
+                grdPlayerList.Margin = _thNew;
+                btnAddPlayer.Visibility = Visibility.Visible;
+                grdAddPlayer.Visibility = Visibility.Collapsed;
+            }
+
+        }
+
+        private void CalculateTotalPot(Grid GridID)
+        {
+            TextBlock txtName = GridID.FindName("txtb_Name") as TextBlock;
+
+            LanlatraClass _Player = _LanlatraPlayersItems.Where(p => String.Equals(p.Name, txtName.Text.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+
+            if (_Player != null)
+            {
+                _Player.Bought = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Bought") as TextBox).Text) ? (GridID.FindName("txt_Bought") as TextBox).Text : "0");
+                _Player.Owe = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Owe") as TextBox).Text) ? (GridID.FindName("txt_Owe") as TextBox).Text : "0");
+                _Player.Total = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Total") as TextBox).Text) ? (GridID.FindName("txt_Total") as TextBox).Text : "0");
+
+                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+            }
+        }
+
+
+        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            if (_MyIsolatedStorage.FileExists(_AppFileName))
+            {
+                // Open the file.
+                StreamReader _StreamReader = new StreamReader(new IsolatedStorageFileStream(_AppFileName, FileMode.Open, _MyIsolatedStorage));
+
+                // Read the entire file and then close it.
+                string strFileContents = _StreamReader.ReadToEnd();
+                _StreamReader.Close();
+
+                string[] ters = strFileContents.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+
+                Int32 iCount = 0;
+
+                if (ters != null && ters.Length > 0)
+                {
+                    _LanlatraPlayersItems.Clear();
+                    foreach (String record in ters)
+                    {
+                        String[] rec = record.Split(';');
+                        if (rec.Length == 5)
+                        {
+                            LanlatraClass Cl_Lanlatra = new LanlatraClass();
+                            Cl_Lanlatra.ID = rec[0];
+                            Cl_Lanlatra.Name = rec[1];
+                            Cl_Lanlatra.Bought = Convert.ToInt32(rec[2]);
+                            Cl_Lanlatra.Owe = Convert.ToInt32(rec[3]);
+                            Cl_Lanlatra.Total = Convert.ToInt32(rec[4]);
+                            _LanlatraPlayersItems.Add(Cl_Lanlatra);
+
+                            iCount = Convert.ToInt32(rec[0]);
+                        }
+                    }
+
+                    _PlayerCount = iCount;
+                    lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
+                    txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+                }
+            }
+
+            base.OnNavigatedTo(e);
+        }
+
+        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            if(e.Content==null)
+            {
+                    DeleteIsolatedStorage();
+
+                    StreamWriter writer = new StreamWriter(new IsolatedStorageFileStream(_AppFileName, FileMode.OpenOrCreate, _MyIsolatedStorage));
+
+                    foreach (LanlatraClass Player in _LanlatraPlayersItems)
+                    {
+                        writer.WriteLine(Player.ID + ";" + Player.Name + ";" + Player.Bought + ";" + Player.Owe + ";" + Player.Total);
+                    }
+                    writer.Close();
+            }
+            
+            base.OnNavigatedFrom(e);
+        }
+
+        private void toggle_Click(object sender, RoutedEventArgs e)
+        {
+            ToggleSwitch _toggle = sender as ToggleSwitch;
+
+            if (_toggle.IsChecked.HasValue)
+            {
+                if (_toggle.IsChecked == true)
+                {
+                    _toggle.Content = "On";
+                    return;
+                }
+            }
+
+            _toggle.Content = "Off";
+        }
+
+        [DataContract]
+        public class LanlatraClass : INotifyPropertyChanged
+        {
+            private String _Name;
+
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public LanlatraClass()
+            {
+
+            }
+
+            public LanlatraClass(String cID, String cdName, int iBought, int iOwe, int iTotal)
+            {
+                this.ID = cID;
+                this.Name = cdName;
+                this.Bought = iBought;
+                this.Owe = iOwe;
+                this.Total = iTotal;
+            }
+
+            [DataMember]
+            public String Name
+            {
+                get
+                {
+                    return _Name;
+                }
+                set
+                {
+                    _Name = value;
+                    if (PropertyChanged != null)
+                    {
+                        PropertyChanged(this, new PropertyChangedEventArgs("Name"));
+                    }
+                }
+            }
+
+            [DataMember]
+            public String ID { get; set; }
+
+            [DataMember]
+            public int Bought { get; set; }
+
+            [DataMember]
+            public int Owe { get; set; }
+
+            [DataMember]
+            public int Total { get; set; }
+        }
+    }
+}
