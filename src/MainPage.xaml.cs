@@ -242,7 +242,7 @@ namespace IxraVo
                 string strFileContents = _StreamReader.ReadToEnd();
                 _StreamReader.Close();
 
-                string[] ters = strFileContents.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] ters = strFileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
                 Int32 iCount = 0;
 
