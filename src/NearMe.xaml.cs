@@ -1,6 +1,6 @@
 /*
  * Lists the poker venues near the phone. OnNavigatedTo starts the location watcher; the first
- * position is kept in Latitude and Longitude (ContactDetails starts its directions there), the
+ * position is kept in Latitude and Longitude (where ContactDetails starts its directions), the
  * watcher stops and the Bing API 2.0 Phonebook search is sent. Its response is kept in resultXml,
  * which ContactDetails searches by UniqueId, and each result's title and address are listed.
  */
@@ -18,9 +18,7 @@ namespace IxraVo
 {
     public partial class NearMe : PhoneApplicationPage
     {
-        /// <summary>
-        /// The Bing API 2.0 AppId of this app: a placeholder, to be replaced by the registered one.
-        /// </summary>
+        // Placeholder for the AppId that Bing issued to this app.
         private const string BingAppId = "YOUR-BING-APPID";
 
         public static XDocument resultXml;
@@ -49,38 +47,31 @@ namespace IxraVo
             Longitude = e.Position.Location.Longitude;
             _Watcher.Stop();
 
-            String strQuery = String.Format(CultureInfo.InvariantCulture,
-                "http://api.bing.net/xml.aspx?AppId={0}&Version=2.2&Market=en-US&Query=poker&Sources=Phonebook&Latitude={1}&Longitude={2}",
-                BingAppId, Latitude, Longitude);
             WebClient _Client = new WebClient();
             _Client.DownloadStringCompleted += _Client_DownloadStringCompleted;
-            _Client.DownloadStringAsync(new Uri(strQuery));
+            _Client.DownloadStringAsync(new Uri(String.Format(CultureInfo.InvariantCulture,
+                "http://api.bing.net/xml.aspx?AppId={0}&Version=2.2&Market=en-US&Query=poker&Sources=Phonebook&Latitude={1}&Longitude={2}",
+                BingAppId, Latitude, Longitude)));
         }
 
         private void _Client_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
-            // Without an answer (no network) the list stays empty.
+            // Without an answer the list stays empty.
             if (e.Error == null)
             {
                 resultXml = XDocument.Parse(e.Result);
                 lstResults.ItemsSource = from query in resultXml.Descendants(web2 + "PhonebookResult")
-                                         select new
-                                         {
-                                             Title = (string)query.Element(web2 + "Title"),
-                                             Address = (string)query.Element(web2 + "Address"),
-                                         };
+                                         select new { Title = (string)query.Element(web2 + "Title"), Address = (string)query.Element(web2 + "Address") };
             }
         }
 
-        /// <summary>
-        /// The rows stand in the order of the results, so the selected index finds its UniqueId.
-        /// </summary>
+        // The rows stand in the order of the results.
         private void lstResults_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (lstResults.SelectedIndex >= 0)
             {
-                String strID = resultXml.Descendants(web2 + "PhonebookResult").ElementAt(lstResults.SelectedIndex).Element(web2 + "UniqueId").Value;
-                NavigationService.Navigate(new Uri("/ContactDetails.xaml?queryID=" + strID, UriKind.Relative));
+                XElement result = resultXml.Descendants(web2 + "PhonebookResult").ElementAt(lstResults.SelectedIndex);
+                NavigationService.Navigate(new Uri("/ContactDetails.xaml?queryID=" + result.Element(web2 + "UniqueId").Value, UriKind.Relative));
             }
         }
     }

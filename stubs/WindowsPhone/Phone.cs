@@ -1,8 +1,6 @@
 /*
- * Stand-in for the phone's own parts that the app uses: the page frame and navigation
- * (Microsoft.Phone.Controls, with the toolkit's ToggleSwitch), the tasks, which print what the phone
- * would open (Microsoft.Phone.Tasks), the system tray (Microsoft.Phone.Shell) and the GPS
- * (System.Device.Location), which reports PHONE_LOCATION=lat,long after Start and nothing when it is unset.
+ * Stand-in for the phone's parts that the app uses: frame and pages, the toolkit's ToggleSwitch, the
+ * tasks (they print what the phone would open), and the GPS, which reports PHONE_LOCATION=lat,long.
  */
 using System;
 using System.Collections.Generic;
@@ -20,17 +18,11 @@ namespace Microsoft.Phone.Controls
     {
         public NavigationService NavigationService { get; internal set; }
         public NavigationContext NavigationContext { get; } = new NavigationContext();
-
-        protected internal virtual void OnNavigatedTo(NavigationEventArgs e)
-        {
-        }
-
-        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e)
-        {
-        }
+        protected internal virtual void OnNavigatedTo(NavigationEventArgs e) { }
+        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e) { }
     }
 
-    /// <summary>Creates the page class of "/X.xaml?k=v" (X.xaml's x:Class) and keeps the pages gone back to.</summary>
+    // Navigate creates X.xaml's x:Class; GoBack from the first page, or Close, leaves the app (null Content).
     public class PhoneApplicationFrame : ContentControl
     {
         private readonly Stack<PhoneApplicationPage> _BackStack = new Stack<PhoneApplicationPage>();
@@ -53,17 +45,9 @@ namespace Microsoft.Phone.Controls
             return true;
         }
 
-        /// <summary>From the first page, leaves the app.</summary>
-        public void GoBack()
-        {
-            Show(_BackStack.Count > 0 ? _BackStack.Pop() : null);
-        }
+        public void GoBack() => Show(_BackStack.Count > 0 ? _BackStack.Pop() : null);
 
-        /// <summary>Leaves the app: the page gets OnNavigatedFrom with null Content, as on the phone.</summary>
-        public void Close()
-        {
-            Show(null);
-        }
+        public void Close() => Show(null);
 
         private void Show(PhoneApplicationPage page)
         {
@@ -73,23 +57,10 @@ namespace Microsoft.Phone.Controls
         }
     }
 
-    public class Pivot : FrameworkElement
-    {
-        public List<FrameworkElement> Items { get; } = new List<FrameworkElement>();
+    public class Pivot : Panel { }
 
-        public override IEnumerable<FrameworkElement> Kids => Items;
+    public class PivotItem : ContentControl { }
 
-        internal override void Add(FrameworkElement child)
-        {
-            Items.Add(child);
-        }
-    }
-
-    public class PivotItem : ContentControl
-    {
-    }
-
-    /// <summary>The toolkit's switch: a tap flips IsChecked, then Click.</summary>
     public class ToggleSwitch : ContentControl
     {
         public event EventHandler<RoutedEventArgs> Click;
@@ -111,21 +82,12 @@ namespace Microsoft.Phone.Tasks
     {
         public string PhoneNumber { get; set; }
         public string DisplayName { get; set; }
-
-        public void Show()
-        {
-            Console.WriteLine("[phone] call " + PhoneNumber + " (" + DisplayName + ")");
-        }
+        public void Show() => Console.WriteLine("[phone] call " + PhoneNumber + " (" + DisplayName + ")");
     }
 
     public class LabeledMapLocation
     {
-        public LabeledMapLocation(string label, GeoCoordinate location)
-        {
-            Label = label;
-            Location = location;
-        }
-
+        public LabeledMapLocation(string label, GeoCoordinate location) { Label = label; Location = location; }
         public string Label { get; set; }
         public GeoCoordinate Location { get; set; }
     }
@@ -134,38 +96,23 @@ namespace Microsoft.Phone.Tasks
     {
         public LabeledMapLocation Start { get; set; }
         public LabeledMapLocation End { get; set; }
-
-        public void Show()
-        {
-            Console.WriteLine("[maps] directions from " + Start.Label + " (" + Start.Location + ") to " + End.Label + " (" + End.Location + ")");
-        }
+        public void Show() => Console.WriteLine("[maps] directions from " + Start.Label + " (" + Start.Location + ") to " + End.Label + " (" + End.Location + ")");
     }
 }
 
 namespace Microsoft.Phone.Shell
 {
-    public static class SystemTray
-    {
-    }
+    public static class SystemTray { }
 }
 
 namespace System.Device.Location
 {
     public class GeoCoordinate
     {
-        public GeoCoordinate(double latitude, double longitude)
-        {
-            Latitude = latitude;
-            Longitude = longitude;
-        }
-
+        public GeoCoordinate(double latitude, double longitude) { Latitude = latitude; Longitude = longitude; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-
-        public override string ToString()
-        {
-            return Latitude.ToString(CultureInfo.InvariantCulture) + ", " + Longitude.ToString(CultureInfo.InvariantCulture);
-        }
+        public override string ToString() => String.Format(CultureInfo.InvariantCulture, "{0}, {1}", Latitude, Longitude);
     }
 
     public class GeoPosition<T>
@@ -175,11 +122,7 @@ namespace System.Device.Location
 
     public class GeoPositionChangedEventArgs<T> : EventArgs
     {
-        public GeoPositionChangedEventArgs(GeoPosition<T> position)
-        {
-            Position = position;
-        }
-
+        public GeoPositionChangedEventArgs(GeoPosition<T> position) { Position = position; }
         public GeoPosition<T> Position { get; }
     }
 
@@ -189,16 +132,13 @@ namespace System.Device.Location
 
         public void Start()
         {
-            string fix = Environment.GetEnvironmentVariable("PHONE_LOCATION");
-            if (!String.IsNullOrEmpty(fix))
+            double[] fix = (Environment.GetEnvironmentVariable("PHONE_LOCATION") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            if (fix.Length == 2)
             {
-                double[] p = fix.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                PositionChanged?.Invoke(this, new GeoPositionChangedEventArgs<GeoCoordinate>(new GeoPosition<GeoCoordinate> { Location = new GeoCoordinate(p[0], p[1]) }));
+                PositionChanged?.Invoke(this, new GeoPositionChangedEventArgs<GeoCoordinate>(new GeoPosition<GeoCoordinate> { Location = new GeoCoordinate(fix[0], fix[1]) }));
             }
         }
 
-        public void Stop()
-        {
-        }
+        public void Stop() { }
     }
 }

@@ -1,8 +1,6 @@
 /*
- * Stand-in for the phone's Silverlight runtime (System.Windows.*). It draws nothing: it holds the
- * types and members that the app and its XAML use, the XAML loader behind Application.LoadComponent,
- * and what the phone's part (example/) needs to touch and read the screen: RaiseTap, RaiseDoubleTap,
- * RaiseLostFocus and Kids.
+ * Stand-in for the phone's Silverlight runtime (System.Windows.*), drawing nothing: the members that the
+ * app and its XAML use, the XAML loader, and Raise* and Kids for the phone's part (example/).
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -19,59 +17,37 @@ namespace System.Windows
     {
         internal static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
 
-        public Application()
-        {
-            Current = this;
-        }
+        public Application() { Current = this; }
 
         public static Application Current { get; private set; }
-
         public object RootVisual { get; set; }
 
-        /// <summary>Loads "/Assembly;component/File.xaml" into the component: its attributes and children.</summary>
         public static void LoadComponent(object component, Uri resourceLocator)
         {
             string[] parts = resourceLocator.OriginalString.TrimStart('/').Split(";component/");
             Fill(component, Read(Assembly.Load(parts[0]), parts[1]), component, null);
         }
 
-        internal static XElement Read(Assembly assembly, string file)
-        {
-            return XElement.Load(assembly.GetManifestResourceStream(file));
-        }
+        internal static XElement Read(Assembly assembly, string file) => XElement.Load(assembly.GetManifestResourceStream(file));
 
-        /// <summary>The stand-in type of the element's name, filled; null for a name it doesn't have.</summary>
+        // null for an element name that the stand-in doesn't have
         internal static FrameworkElement Build(XElement x, object root, object dataContext)
         {
             Type type = typeof(Application).Assembly.GetTypes().FirstOrDefault(t => t.Name == x.Name.LocalName && t.IsSubclassOf(typeof(FrameworkElement)));
-            if (type == null)
+            FrameworkElement element = type == null ? null : (FrameworkElement)Activator.CreateInstance(type);
+            if (element != null)
             {
-                return null;
+                Fill(element, x, root, dataContext);
             }
-            FrameworkElement element = (FrameworkElement)Activator.CreateInstance(type);
-            element.DataContext = dataContext;
-            Fill(element, x, root, dataContext);
             return element;
         }
 
-        /// <summary>Attributes become properties, or handlers on the root object for events; {Binding P} reads P of the DataContext.</summary>
+        // An attribute sets a property, or adds the root's handler of that name to an event; {Binding P} reads P of the data context.
         private static void Fill(object target, XElement x, object root, object dataContext)
         {
-            foreach (XAttribute a in x.Attributes())
+            foreach (XAttribute a in x.Attributes().Where(a => a.Name.Namespace == XNamespace.None || a.Name == X + "Name"))
             {
-                if (a.Name == X + "Name")
-                {
-                    ((FrameworkElement)target).Name = a.Value;
-                }
-                if (a.Name.Namespace != XNamespace.None || a.IsNamespaceDeclaration)
-                {
-                    continue;
-                }
-                string value = a.Value;
-                if (value.StartsWith("{Binding "))
-                {
-                    value = dataContext.GetType().GetProperty(value[9..^1].Trim()).GetValue(dataContext)?.ToString();
-                }
+                string value = a.Value.StartsWith("{Binding ") ? dataContext.GetType().GetProperty(a.Value[9..^1].Trim()).GetValue(dataContext)?.ToString() : a.Value;
                 EventInfo ev = target.GetType().GetEvent(a.Name.LocalName);
                 PropertyInfo property = target.GetType().GetProperty(a.Name.LocalName);
                 if (ev != null)
@@ -80,7 +56,7 @@ namespace System.Windows
                 }
                 else if (property != null && property.CanWrite && value != null && !value.StartsWith("{"))
                 {
-                    property.SetValue(target, FromText(value, property.PropertyType));
+                    property.SetValue(target, FromText(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
                 }
             }
             foreach (XElement child in x.Elements())
@@ -99,7 +75,6 @@ namespace System.Windows
 
         private static object FromText(string text, Type type)
         {
-            type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(Thickness))
             {
                 double[] n = text.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
@@ -109,7 +84,7 @@ namespace System.Windows
         }
     }
 
-    /// <summary>A ListBox row's XAML, built again for each item with the page that loaded it as handler owner.</summary>
+    // A ListBox row's XAML and the page whose handlers it names
     public class DataTemplate
     {
         internal XElement Content;
@@ -122,87 +97,50 @@ namespace System.Windows
         public FrameworkElement Parent { get; internal set; }
         public Thickness Margin { get; set; }
         public Visibility Visibility { get; set; }
-        public object DataContext { get; set; }
 
         public event EventHandler<GestureEventArgs> Tap;
         public event EventHandler<GestureEventArgs> DoubleTap;
         public event EventHandler<RoutedEventArgs> LostFocus;
 
-        /// <summary>The elements directly inside this one, in screen order.</summary>
         public virtual IEnumerable<FrameworkElement> Kids => Enumerable.Empty<FrameworkElement>();
 
-        internal virtual void Add(FrameworkElement child)
-        {
-        }
+        internal virtual void Add(FrameworkElement child) { }
 
-        /// <summary>Searches this element's own subtree.</summary>
-        public object FindName(string name)
-        {
-            return Name == name ? this : Kids.Select(k => k.FindName(name)).FirstOrDefault(found => found != null);
-        }
+        public object FindName(string name) => Name == name ? this : Kids.Select(k => k.FindName(name)).FirstOrDefault(found => found != null);
 
-        public virtual void RaiseTap()
-        {
-            Tap?.Invoke(this, new GestureEventArgs());
-        }
-
-        public void RaiseDoubleTap()
-        {
-            DoubleTap?.Invoke(this, new GestureEventArgs());
-        }
-
-        public void RaiseLostFocus()
-        {
-            LostFocus?.Invoke(this, new RoutedEventArgs());
-        }
+        public virtual void RaiseTap() => Tap?.Invoke(this, new GestureEventArgs());
+        public void RaiseDoubleTap() => DoubleTap?.Invoke(this, new GestureEventArgs());
+        public void RaiseLostFocus() => LostFocus?.Invoke(this, new RoutedEventArgs());
     }
 
     public struct Thickness
     {
-        public Thickness(double left, double top, double right, double bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        public double Left { get; }
-        public double Top { get; }
-        public double Right { get; }
-        public double Bottom { get; }
+        public Thickness(double left, double top, double right, double bottom) { }
     }
 
     public enum Visibility { Visible, Collapsed }
-
-    public class RoutedEventArgs : EventArgs
-    {
-    }
 
     public enum MessageBoxButton { OK, OKCancel }
 
     public enum MessageBoxResult { None, OK, Cancel }
 
-    /// <summary>The phone's message box on the console: an OK/Cancel box reads the next input line, "ok" or "cancel".</summary>
+    public class RoutedEventArgs : EventArgs { }
+
+    // On the console: an OK/Cancel box reads the next input line, "ok" or "cancel".
     public static class MessageBox
     {
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
-            Console.WriteLine("[" + caption + "] " + messageBoxText + (button == MessageBoxButton.OKCancel ? " (ok/cancel)" : ""));
-            if (button == MessageBoxButton.OK)
-            {
-                return MessageBoxResult.OK;
-            }
-            return Console.ReadLine()?.Trim().ToLower() == "ok" ? MessageBoxResult.OK : MessageBoxResult.Cancel;
+            bool ask = button == MessageBoxButton.OKCancel;
+            Console.WriteLine("[" + caption + "] " + messageBoxText + (ask ? " (ok/cancel)" : ""));
+            return !ask || Console.ReadLine()?.Trim().ToLower() == "ok" ? MessageBoxResult.OK : MessageBoxResult.Cancel;
         }
     }
 }
 
 namespace System.Windows.Input
 {
-    public class GestureEventArgs : RoutedEventArgs
-    {
-    }
+    public class GestureEventArgs : RoutedEventArgs { }
 }
 
 namespace System.Windows.Controls
@@ -210,22 +148,13 @@ namespace System.Windows.Controls
     public class Panel : FrameworkElement
     {
         public List<FrameworkElement> Children { get; } = new List<FrameworkElement>();
-
         public override IEnumerable<FrameworkElement> Kids => Children;
-
-        internal override void Add(FrameworkElement child)
-        {
-            Children.Add(child);
-        }
+        internal override void Add(FrameworkElement child) => Children.Add(child);
     }
 
-    public class Grid : Panel
-    {
-    }
+    public class Grid : Panel { }
 
-    public class StackPanel : Panel
-    {
-    }
+    public class StackPanel : Panel { }
 
     public class TextBlock : FrameworkElement
     {
@@ -240,20 +169,12 @@ namespace System.Windows.Controls
     public class ContentControl : FrameworkElement
     {
         public object Content { get; set; }
-
-        public override IEnumerable<FrameworkElement> Kids => Content is FrameworkElement element ? new[] { element } : Enumerable.Empty<FrameworkElement>();
-
-        internal override void Add(FrameworkElement child)
-        {
-            Content = child;
-        }
+        public override IEnumerable<FrameworkElement> Kids => Content is FrameworkElement element ? new[] { element } : base.Kids;
+        internal override void Add(FrameworkElement child) => Content = child;
     }
 
-    public class Button : Primitives.ButtonBase
-    {
-    }
+    public class Button : Primitives.ButtonBase { }
 
-    /// <summary>Tapped with a NavigateUri, prints what the phone's browser would open.</summary>
     public class HyperlinkButton : Primitives.ButtonBase
     {
         public Uri NavigateUri { get; set; }
@@ -269,7 +190,7 @@ namespace System.Windows.Controls
         }
     }
 
-    /// <summary>Each ItemsSource item becomes a row built from ItemTemplate, again when the source is set again or changes.</summary>
+    // Each item is a row built from ItemTemplate, again when ItemsSource is set again or changes.
     public class ListBox : FrameworkElement
     {
         private IEnumerable _ItemsSource;
@@ -279,6 +200,7 @@ namespace System.Windows.Controls
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         public DataTemplate ItemTemplate { get; set; }
+        public override IEnumerable<FrameworkElement> Kids => _Rows;
 
         public IEnumerable ItemsSource
         {
@@ -289,8 +211,7 @@ namespace System.Windows.Controls
                 {
                     before.CollectionChanged -= Refill;
                 }
-                _ItemsSource = value;
-                if (value is INotifyCollectionChanged now)
+                if ((_ItemsSource = value) is INotifyCollectionChanged now)
                 {
                     now.CollectionChanged += Refill;
                 }
@@ -301,14 +222,8 @@ namespace System.Windows.Controls
         public int SelectedIndex
         {
             get { return _SelectedIndex; }
-            set
-            {
-                _SelectedIndex = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
-            }
+            set { _SelectedIndex = value; SelectionChanged?.Invoke(this, new SelectionChangedEventArgs()); }
         }
-
-        public override IEnumerable<FrameworkElement> Kids => _Rows;
 
         private void Refill(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -317,9 +232,7 @@ namespace System.Windows.Controls
         }
     }
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
 }
 
 namespace System.Windows.Controls.Primitives
@@ -340,11 +253,7 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content)
-        {
-            Content = content;
-        }
-
+        public NavigationEventArgs(object content) { Content = content; }
         public object Content { get; }
     }
 
@@ -356,15 +265,7 @@ namespace System.Windows.Navigation
     public class NavigationService
     {
         private readonly Microsoft.Phone.Controls.PhoneApplicationFrame _Frame;
-
-        internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame)
-        {
-            _Frame = frame;
-        }
-
-        public bool Navigate(Uri source)
-        {
-            return _Frame.Navigate(source);
-        }
+        internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame) { _Frame = frame; }
+        public bool Navigate(Uri source) => _Frame.Navigate(source);
     }
 }

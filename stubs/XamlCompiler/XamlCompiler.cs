@@ -1,7 +1,6 @@
 /*
- * Stand-in for the phone's XAML markup compiler: for each .xaml AdditionalFile with an x:Class, a
- * partial class with an internal field per x:Name (not those inside a DataTemplate) and
- * InitializeComponent(), which loads the XAML through Application.LoadComponent and sets each field.
+ * Stand-in for the phone's XAML markup compiler: for each .xaml's x:Class, a partial class with a field
+ * per x:Name (not in a DataTemplate) and InitializeComponent(), which loads the XAML and sets them.
  */
 using System.IO;
 using System.Linq;
