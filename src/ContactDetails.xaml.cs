@@ -8,6 +8,7 @@
  */
 using System;
 using System.Device.Location;
+using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 using System.Windows;
@@ -99,8 +100,8 @@ namespace IxraVo
                        select new
                        {
                            // A missing latitude or longitude becomes 0.
-                           Latitude = query.Elements(NearMe.web2 + "Latitude").Any() ? Convert.ToDouble(query.Element(NearMe.web2 + "Latitude").Value) : 0,
-                           Longitude = query.Elements(NearMe.web2 + "Longitude").Any() ? Convert.ToDouble(query.Element(NearMe.web2 + "Longitude").Value) : 0,
+                           Latitude = query.Elements(NearMe.web2 + "Latitude").Any() ? Convert.ToDouble(query.Element(NearMe.web2 + "Latitude").Value, CultureInfo.InvariantCulture) : 0,
+                           Longitude = query.Elements(NearMe.web2 + "Longitude").Any() ? Convert.ToDouble(query.Element(NearMe.web2 + "Longitude").Value, CultureInfo.InvariantCulture) : 0,
                        };
             var coordinates = data.FirstOrDefault();
 

@@ -49,7 +49,7 @@ namespace IxraVo
             }
             else
             {
-                var teststr = _LanlatraPlayersItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                var teststr = _LanlatraPlayersItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase) && !btnAdd.Name.EndsWith(";" + p.ID)).FirstOrDefault();
                 if (teststr != null && !String.IsNullOrWhiteSpace(teststr.Name))
                 {
                     MessageBox.Show("Player Name already exists, please try again.", "Error", MessageBoxButton.OK);
@@ -105,8 +105,8 @@ namespace IxraVo
             String sOwe = (_gridItem.FindName("txt_Owe") as TextBox).Text;
             TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
 
-            int? iRes1 = String.IsNullOrWhiteSpace(sBought) ? 0 : Convert.ToInt32(sBought);
-            int? iRes2 = String.IsNullOrWhiteSpace(sOwe) ? 0 : Convert.ToInt32(sOwe);
+            int? iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
+            int? iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
             int iTotal = (iRes1 + iRes2).Value;
 
             txtTotal.Text = iTotal.ToString();
@@ -120,8 +120,8 @@ namespace IxraVo
             Grid _gridItem = txtb.Parent as Grid;
             String sBought = (_gridItem.FindName("txt_Bought") as TextBox).Text;
             TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
-            int? iRes1 = String.IsNullOrWhiteSpace(sBought) ? 0 : Convert.ToInt32(sBought);
-            int? iRes2 = String.IsNullOrWhiteSpace(sOwe) ? 0 : Convert.ToInt32(sOwe);
+            int? iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
+            int? iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
             int iTotal = (iRes1 + iRes2).Value;
 
             txtTotal.Text = iTotal.ToString();
@@ -222,8 +222,8 @@ namespace IxraVo
 
             if (_Player != null)
             {
-                _Player.Bought = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Bought") as TextBox).Text) ? (GridID.FindName("txt_Bought") as TextBox).Text : "0");
-                _Player.Owe = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Owe") as TextBox).Text) ? (GridID.FindName("txt_Owe") as TextBox).Text : "0");
+                _Player.Bought = Int32.TryParse((GridID.FindName("txt_Bought") as TextBox).Text, out int iBought) ? iBought : 0;
+                _Player.Owe = Int32.TryParse((GridID.FindName("txt_Owe") as TextBox).Text, out int iOwe) ? iOwe : 0;
                 _Player.Total = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Total") as TextBox).Text) ? (GridID.FindName("txt_Total") as TextBox).Text : "0");
 
                 txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
@@ -252,14 +252,14 @@ namespace IxraVo
                     foreach (String record in ters)
                     {
                         String[] rec = record.Split(';');
-                        if (rec.Length == 5)
+                        if (rec.Length >= 5)
                         {
                             LanlatraClass Cl_Lanlatra = new LanlatraClass();
                             Cl_Lanlatra.ID = rec[0];
-                            Cl_Lanlatra.Name = rec[1];
-                            Cl_Lanlatra.Bought = Convert.ToInt32(rec[2]);
-                            Cl_Lanlatra.Owe = Convert.ToInt32(rec[3]);
-                            Cl_Lanlatra.Total = Convert.ToInt32(rec[4]);
+                            Cl_Lanlatra.Name = String.Join(";", rec, 1, rec.Length - 4);
+                            Cl_Lanlatra.Bought = Convert.ToInt32(rec[rec.Length - 3]);
+                            Cl_Lanlatra.Owe = Convert.ToInt32(rec[rec.Length - 2]);
+                            Cl_Lanlatra.Total = Convert.ToInt32(rec[rec.Length - 1]);
                             _LanlatraPlayersItems.Add(Cl_Lanlatra);
 
                             iCount = Convert.ToInt32(rec[0]);

@@ -2,6 +2,7 @@
 // the phone's part (example/), the Bing stand-in on a free port as the phone's proxy.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -100,6 +101,7 @@ public class Jobs
         string screen = Do(Add("alice", "bob") + "type txt_Bought 50\ntype txt_Owe 20\ntype txt_Owe:2 30");
         Assert.Contains("txtb_Name [Alice]\ntxt_Bought [50]\ntxt_Owe [20]\ntxt_Total [70]", screen);
         Assert.Contains("Total Pot : 100", screen);
+        Assert.Contains("Total Pot : 20", Do("type txt_Bought 5x\ntype txt_Owe:2 3.5"));
     }
 
     [Fact]
@@ -160,6 +162,7 @@ public class Jobs
     [Fact]
     public void J13_DirectionsFromTheFixToTheVenueOnlyWithItsCoordinates()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         Assert.Contains("[maps] directions from my location (47.674, -122.121) to 800 River Rd, , WA, 98052, US (47.69, -122.1)", Do(RiverCardClub + "tap directions"));
         NearMe.resultXml = XDocument.Parse("<PhonebookResult xmlns='" + NearMe.web2 + "'><Title>Unmapped Club</Title><UniqueId>PB9</UniqueId></PhonebookResult>");
         _Phone.Frame.Navigate(new Uri("/ContactDetails.xaml?queryID=PB9", UriKind.Relative));
