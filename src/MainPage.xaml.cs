@@ -16,7 +16,7 @@ namespace IxraVo
 {
     public partial class MainPage : PhoneApplicationPage
     {
-        public static ObservableCollection<LanlatraClass> _LanlatraPlayersItems;
+        public static ObservableCollection<PlayerInfo> _PlayerInfoItems;
         public static int _PlayerCount;
         public String _AppFileName = "PokerTime.txt";
         private IsolatedStorageFile _MyIsolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
@@ -24,7 +24,7 @@ namespace IxraVo
         // Constructor
         public MainPage()
         {
-            _LanlatraPlayersItems = new ObservableCollection<LanlatraClass>();
+            _PlayerInfoItems = new ObservableCollection<PlayerInfo>();
             InitializeComponent();
             ShowHideAddPanel(false);
             txtbLocServiceText.Text = "Tap to allow this app to use location services (currently used by the Bing Maps).\r\n\r\nYour location info will not be saved.";
@@ -49,7 +49,7 @@ namespace IxraVo
             }
             else
             {
-                var teststr = _LanlatraPlayersItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase) && !btnAdd.Name.EndsWith(";" + p.ID)).FirstOrDefault();
+                var teststr = _PlayerInfoItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase) && !btnAdd.Name.EndsWith(";" + p.ID)).FirstOrDefault();
                 if (teststr != null && !String.IsNullOrWhiteSpace(teststr.Name))
                 {
                     MessageBox.Show("Player Name already exists, please try again.", "Error", MessageBoxButton.OK);
@@ -66,18 +66,18 @@ namespace IxraVo
             if (btn.Content.Equals("Add"))
             {
                 _PlayerCount++;
-                _LanlatraPlayersItems.Add(new LanlatraClass(_PlayerCount.ToString(), myString, 0, 0, 0));
-                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+                _PlayerInfoItems.Add(new PlayerInfo(_PlayerCount.ToString(), myString, 0, 0, 0));
+                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_PlayerInfoItems.Select(p => p.Total).Sum());
             }
             else
             {
                 String indexID = btn.Name.Substring(btn.Name.LastIndexOf(";") + 1);
-                LanlatraClass _Player = _LanlatraPlayersItems.Where(p => String.Equals(p.ID, indexID)).FirstOrDefault();
+                PlayerInfo _Player = _PlayerInfoItems.Where(p => String.Equals(p.ID, indexID)).FirstOrDefault();
                 _Player.Name = myString;
             }
 
             ShowHideAddPanel(false);
-            lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
+            lstPlayerInfo.ItemsSource = _PlayerInfoItems;
         }
 
         private void txtb_Name_DoubleTap(object sender, System.Windows.Input.GestureEventArgs e)
@@ -130,14 +130,14 @@ namespace IxraVo
 
         private void btnReset_Click(object sender, RoutedEventArgs e)
         {
-            if (_LanlatraPlayersItems.Count > 0)
+            if (_PlayerInfoItems.Count > 0)
             {
                 MessageBoxResult mRes = MessageBox.Show("Are you sure you want to reset the Player Info List.", "Warning", MessageBoxButton.OKCancel);
                 if (mRes == MessageBoxResult.OK)
                 {
                     _PlayerCount = 0;
-                    _LanlatraPlayersItems.Clear();
-                    lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
+                    _PlayerInfoItems.Clear();
+                    lstPlayerInfo.ItemsSource = _PlayerInfoItems;
                     txtbTotalPot.Text = "Total Pot :";
                     DeleteIsolatedStorage();
                 }
@@ -218,7 +218,7 @@ namespace IxraVo
         {
             TextBlock txtName = GridID.FindName("txtb_Name") as TextBlock;
 
-            LanlatraClass _Player = _LanlatraPlayersItems.Where(p => String.Equals(p.Name, txtName.Text.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            PlayerInfo _Player = _PlayerInfoItems.Where(p => String.Equals(p.Name, txtName.Text.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
             if (_Player != null)
             {
@@ -226,7 +226,7 @@ namespace IxraVo
                 _Player.Owe = Int32.TryParse((GridID.FindName("txt_Owe") as TextBox).Text, out int iOwe) ? iOwe : 0;
                 _Player.Total = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Total") as TextBox).Text) ? (GridID.FindName("txt_Total") as TextBox).Text : "0");
 
-                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+                txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_PlayerInfoItems.Select(p => p.Total).Sum());
             }
         }
 
@@ -248,27 +248,27 @@ namespace IxraVo
 
                 if (ters != null && ters.Length > 0)
                 {
-                    _LanlatraPlayersItems.Clear();
+                    _PlayerInfoItems.Clear();
                     foreach (String record in ters)
                     {
                         String[] rec = record.Split(';');
                         if (rec.Length >= 5)
                         {
-                            LanlatraClass Cl_Lanlatra = new LanlatraClass();
-                            Cl_Lanlatra.ID = rec[0];
-                            Cl_Lanlatra.Name = String.Join(";", rec, 1, rec.Length - 4);
-                            Cl_Lanlatra.Bought = Convert.ToInt32(rec[rec.Length - 3]);
-                            Cl_Lanlatra.Owe = Convert.ToInt32(rec[rec.Length - 2]);
-                            Cl_Lanlatra.Total = Convert.ToInt32(rec[rec.Length - 1]);
-                            _LanlatraPlayersItems.Add(Cl_Lanlatra);
+                            PlayerInfo Cl_PlayerInfo = new PlayerInfo();
+                            Cl_PlayerInfo.ID = rec[0];
+                            Cl_PlayerInfo.Name = String.Join(";", rec, 1, rec.Length - 4);
+                            Cl_PlayerInfo.Bought = Convert.ToInt32(rec[rec.Length - 3]);
+                            Cl_PlayerInfo.Owe = Convert.ToInt32(rec[rec.Length - 2]);
+                            Cl_PlayerInfo.Total = Convert.ToInt32(rec[rec.Length - 1]);
+                            _PlayerInfoItems.Add(Cl_PlayerInfo);
 
                             iCount = Convert.ToInt32(rec[0]);
                         }
                     }
 
                     _PlayerCount = iCount;
-                    lstPlayerInfo.ItemsSource = _LanlatraPlayersItems;
-                    txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_LanlatraPlayersItems.Select(p => p.Total).Sum());
+                    lstPlayerInfo.ItemsSource = _PlayerInfoItems;
+                    txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_PlayerInfoItems.Select(p => p.Total).Sum());
                 }
             }
 
@@ -283,7 +283,7 @@ namespace IxraVo
 
                     StreamWriter writer = new StreamWriter(new IsolatedStorageFileStream(_AppFileName, FileMode.OpenOrCreate, _MyIsolatedStorage));
 
-                    foreach (LanlatraClass Player in _LanlatraPlayersItems)
+                    foreach (PlayerInfo Player in _PlayerInfoItems)
                     {
                         writer.WriteLine(Player.ID + ";" + Player.Name + ";" + Player.Bought + ";" + Player.Owe + ";" + Player.Total);
                     }
@@ -310,18 +310,18 @@ namespace IxraVo
         }
 
         [DataContract]
-        public class LanlatraClass : INotifyPropertyChanged
+        public class PlayerInfo : INotifyPropertyChanged
         {
             private String _Name;
 
             public event PropertyChangedEventHandler PropertyChanged;
 
-            public LanlatraClass()
+            public PlayerInfo()
             {
 
             }
 
-            public LanlatraClass(String cID, String cdName, int iBought, int iOwe, int iTotal)
+            public PlayerInfo(String cID, String cdName, int iBought, int iOwe, int iTotal)
             {
                 this.ID = cID;
                 this.Name = cdName;
