@@ -49,8 +49,8 @@ namespace IxraVo
             }
             else
             {
-                var teststr = _PlayerInfoItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase) && !btnAdd.Name.EndsWith(";" + p.ID)).FirstOrDefault();
-                if (teststr != null && !String.IsNullOrWhiteSpace(teststr.Name))
+                var existingPlayer = _PlayerInfoItems.Where(p => String.Equals(p.Name.ToLower(), txtAddPlayer.Text, StringComparison.OrdinalIgnoreCase) && !btnAdd.Name.EndsWith(";" + p.ID)).FirstOrDefault();
+                if (existingPlayer != null && !String.IsNullOrWhiteSpace(existingPlayer.Name))
                 {
                     MessageBox.Show("Player Name already exists, please try again.", "Error", MessageBoxButton.OK);
                     ShowHideAddPanel(true);
@@ -58,22 +58,22 @@ namespace IxraVo
                 }
             }
 
-            string myString = txtAddPlayer.Text.ToLower().Substring(1);
+            string playerName = txtAddPlayer.Text.ToLower().Substring(1);
 
-            myString = txtAddPlayer.Text.ToLower().ElementAt(0).ToString().ToUpper() + myString;
+            playerName = txtAddPlayer.Text.ToLower().ElementAt(0).ToString().ToUpper() + playerName;
 
             Button btn = sender as Button;
             if (btn.Content.Equals("Add"))
             {
                 _PlayerCount++;
-                _PlayerInfoItems.Add(new PlayerInfo(_PlayerCount.ToString(), myString, 0, 0, 0));
+                _PlayerInfoItems.Add(new PlayerInfo(_PlayerCount.ToString(), playerName, 0, 0, 0));
                 txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_PlayerInfoItems.Select(p => p.Total).Sum());
             }
             else
             {
                 String indexID = btn.Name.Substring(btn.Name.LastIndexOf(";") + 1);
                 PlayerInfo _Player = _PlayerInfoItems.Where(p => String.Equals(p.ID, indexID)).FirstOrDefault();
-                _Player.Name = myString;
+                _Player.Name = playerName;
             }
 
             ShowHideAddPanel(false);
@@ -214,17 +214,17 @@ namespace IxraVo
 
         }
 
-        private void CalculateTotalPot(Grid GridID)
+        private void CalculateTotalPot(Grid GridItem)
         {
-            TextBlock txtName = GridID.FindName("txtb_Name") as TextBlock;
+            TextBlock txtName = GridItem.FindName("txtb_Name") as TextBlock;
 
             PlayerInfo _Player = _PlayerInfoItems.Where(p => String.Equals(p.Name, txtName.Text.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
             if (_Player != null)
             {
-                _Player.Bought = Int32.TryParse((GridID.FindName("txt_Bought") as TextBox).Text, out int iBought) ? iBought : 0;
-                _Player.Owe = Int32.TryParse((GridID.FindName("txt_Owe") as TextBox).Text, out int iOwe) ? iOwe : 0;
-                _Player.Total = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridID.FindName("txt_Total") as TextBox).Text) ? (GridID.FindName("txt_Total") as TextBox).Text : "0");
+                _Player.Bought = Int32.TryParse((GridItem.FindName("txt_Bought") as TextBox).Text, out int iBought) ? iBought : 0;
+                _Player.Owe = Int32.TryParse((GridItem.FindName("txt_Owe") as TextBox).Text, out int iOwe) ? iOwe : 0;
+                _Player.Total = Convert.ToInt32(!String.IsNullOrWhiteSpace((GridItem.FindName("txt_Total") as TextBox).Text) ? (GridItem.FindName("txt_Total") as TextBox).Text : "0");
 
                 txtbTotalPot.Text = "Total Pot : " + Convert.ToString(_PlayerInfoItems.Select(p => p.Total).Sum());
             }
@@ -242,14 +242,14 @@ namespace IxraVo
                 string strFileContents = _StreamReader.ReadToEnd();
                 _StreamReader.Close();
 
-                string[] ters = strFileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                string[] records = strFileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
                 Int32 iCount = 0;
 
-                if (ters != null && ters.Length > 0)
+                if (records != null && records.Length > 0)
                 {
                     _PlayerInfoItems.Clear();
-                    foreach (String record in ters)
+                    foreach (String record in records)
                     {
                         String[] rec = record.Split(';');
                         if (rec.Length >= 5)
