@@ -105,9 +105,9 @@ namespace IxraVo
             String sOwe = (_gridItem.FindName("txt_Owe") as TextBox).Text;
             TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
 
-            int? iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
-            int? iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
-            int iTotal = (iRes1 + iRes2).Value;
+            int iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
+            int iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
+            int iTotal = iRes1 + iRes2;
 
             txtTotal.Text = iTotal.ToString();
             CalculateTotalPot(_gridItem);
@@ -120,9 +120,9 @@ namespace IxraVo
             Grid _gridItem = txtb.Parent as Grid;
             String sBought = (_gridItem.FindName("txt_Bought") as TextBox).Text;
             TextBox txtTotal = _gridItem.FindName("txt_Total") as TextBox;
-            int? iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
-            int? iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
-            int iTotal = (iRes1 + iRes2).Value;
+            int iRes1 = Int32.TryParse(sBought, out int iBought) ? iBought : 0;
+            int iRes2 = Int32.TryParse(sOwe, out int iOwe) ? iOwe : 0;
+            int iTotal = iRes1 + iRes2;
 
             txtTotal.Text = iTotal.ToString();
             CalculateTotalPot(_gridItem);
@@ -193,21 +193,17 @@ namespace IxraVo
         {
             if (Flag == true)
             {
-                Thickness _thNew1 = new Thickness(12, 0, 12, 0);
-                grdAddPlayer.Margin = _thNew1;
+                grdAddPlayer.Margin = new Thickness(12, 0, 12, 0);
 
-                Thickness _thNew = new Thickness(17, 190, 14, 0);
-                grdPlayerList.Margin = _thNew;
+                grdPlayerList.Margin = new Thickness(17, 190, 14, 0);
                 btnAddPlayer.Visibility = Visibility.Collapsed;
                 grdAddPlayer.Visibility = Visibility.Visible;
             }
             else
             {
-                Thickness _thNew1 = new Thickness(12, 0, 12, 0);
-                grdAddPlayer.Margin = _thNew1;
+                grdAddPlayer.Margin = new Thickness(12, 0, 12, 0);
 
-                Thickness _thNew = new Thickness(17, 120, 14, 0);
-                grdPlayerList.Margin = _thNew;
+                grdPlayerList.Margin = new Thickness(17, 120, 14, 0);
                 btnAddPlayer.Visibility = Visibility.Visible;
                 grdAddPlayer.Visibility = Visibility.Collapsed;
             }
