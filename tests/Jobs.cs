@@ -1,4 +1,4 @@
-// One test a job of ../shared/DESIGN.md, J1-J14: App started as the phone starts it and driven through
+// One test a job: App started as the phone starts it and driven through
 // the phone's part (example/), the Bing stand-in on a free port as the phone's proxy.
 using System;
 using System.Diagnostics;
@@ -63,7 +63,7 @@ public class Jobs
     private static string Add(params string[] names) => String.Concat(names.Select(name => "tap add player\ntype txtAddPlayer " + name + "\ntap Add\n"));
 
     [Fact]
-    public void J1_StartShowsMainPage()
+    public void StartShowsMainPage()
     {
         string screen = Do("");
         Assert.StartsWith("== MainPage ==\n", screen);
@@ -72,7 +72,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J2_AddListsTheNameCapitalisedOnceWithTheNextId()
+    public void AddListsTheNameCapitalisedOnceWithTheNextId()
     {
         Assert.Contains("[Error] Please enter Player Name", Do("tap add player\ntap Add"));
         string screen = Do("tap Cancel\n" + Add("alice", "bOB", "ALICE"));
@@ -81,14 +81,14 @@ public class Jobs
     }
 
     [Fact]
-    public void J3_DoubleTapRenames()
+    public void DoubleTapRenames()
     {
         Assert.Contains("txtAddPlayer [Alice]\nbtnAdd;1 [Edit]", Do(Add("alice", "bob") + "doubletap Alice"));
         Assert.Contains("txtb_ID [1]\ntxtb_Name [Alicia]", Do("type txtAddPlayer alicia\ntap Edit"));
     }
 
     [Fact]
-    public void J4_CancelAddsNothing()
+    public void CancelAddsNothing()
     {
         string screen = Do("tap add player\ntype txtAddPlayer alice\ntap Cancel");
         Assert.Contains("btnAddPlayer [add player]", screen);
@@ -96,7 +96,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J5_AmountsSetTheRowTotalAndThePot()
+    public void AmountsSetTheRowTotalAndThePot()
     {
         string screen = Do(Add("alice", "bob") + "type txt_Bought 50\ntype txt_Owe 20\ntype txt_Owe:2 30");
         Assert.Contains("txtb_Name [Alice]\ntxt_Bought [50]\ntxt_Owe [20]\ntxt_Total [70]", screen);
@@ -105,7 +105,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J6_ResetClearsOnlyAfterOk()
+    public void ResetClearsOnlyAfterOk()
     {
         Do(Add("alice") + "quit");
         Restart();
@@ -116,7 +116,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J7_LeavingSavesAndTheNextStartRestores()
+    public void LeavingSavesAndTheNextStartRestores()
     {
         Do(Add("alice", "bob") + "type txt_Owe:2 20\nquit");
         Restart();
@@ -126,14 +126,14 @@ public class Jobs
     }
 
     [Fact]
-    public void J8_ToggleContentFollowsIt()
+    public void ToggleContentFollowsIt()
     {
         Assert.Contains("toggle [On]", Do("tap toggle"));
         Assert.Contains("toggle [Off]", Do("tap toggle"));
     }
 
     [Fact]
-    public void J9_NearMeAsksWhileTheSettingIsOff()
+    public void NearMeAsksWhileTheSettingIsOff()
     {
         Assert.Contains("[Allow access to location?]", Do("tap near me", "cancel"));
         Assert.Contains("== NearMe ==", Do("tap near me", "ok"));
@@ -141,26 +141,26 @@ public class Jobs
     }
 
     [Fact]
-    public void J10_SearchListsPokerVenuesNearTheFixNearestFirst()
+    public void SearchListsPokerVenuesNearTheFixNearestFirst()
     {
         Assert.EndsWith("lstResults\n [Lucky Seven Poker Room]\n [12 Main St]\n [River Card Club]\n [800 River Rd]\n [Eastside Poker House]\n [455 Bellevue Way NE]\n", Do("tap toggle\ntap near me"));
         Assert.Contains("txtbRestaurant [River Card Club]", Do("select lstResults 2"));
     }
 
     [Fact]
-    public void J11_DetailsShowTheResultWithoutItsCity()
+    public void DetailsShowTheResultWithoutItsCity()
     {
         Assert.Contains("txtbAddress [800 River Rd, , WA, 98052, US]\ntxtbDirections [directions]\ntxtbPhone [425-555-0123]\ntxtbUserRating [3.5]", Do(RiverCardClub));
     }
 
     [Fact]
-    public void J12_CallStartsWithTheNumberAndTheVenue()
+    public void CallStartsWithTheNumberAndTheVenue()
     {
         Assert.Contains("[phone] call 425-555-0123 (River Card Club)", Do(RiverCardClub + "tap txtbPhone"));
     }
 
     [Fact]
-    public void J13_DirectionsFromTheFixToTheVenueOnlyWithItsCoordinates()
+    public void DirectionsFromTheFixToTheVenueOnlyWithItsCoordinates()
     {
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         Assert.Contains("[maps] directions from my location (47.674, -122.121) to 800 River Rd, , WA, 98052, US (47.69, -122.1)", Do(RiverCardClub + "tap directions"));
@@ -172,7 +172,7 @@ public class Jobs
     }
 
     [Fact]
-    public void J14_MoreInfoOpensTheDisplayUrl()
+    public void MoreInfoOpensTheDisplayUrl()
     {
         Assert.Contains("[browser] open http://rivercard.example.com/ (_blank)", Do(RiverCardClub + "tap more info"));
     }
